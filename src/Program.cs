@@ -218,9 +218,9 @@ namespace SecurePayment
             }
             catch (Exception ex)
             {
-                ReportError(9, "Could not decipher response check log");
                 log.WriteLog("Error: " + ex.Message);
                 log.WriteLog(text);
+                ReportError(9, "Could not decipher response check log");
                 return -1;
             }
 
