@@ -24,7 +24,8 @@ namespace SecurePayment
         { "cvv"     , "m", "", "Satin ID" },
         { "amount"  , "m", "0", "in cents" },
         { "mode"    , "o", "normal", "normal/test" },
-        { "password"    , "m", "", " output file" }
+        { "password"    , "m", "", " output file" },
+        { "url"     , "o", "", "gateway address" }
         };
         /// <summary>
         /// Template for the request. Every field set below replaces its sample value. timeoutValue,
@@ -134,6 +135,7 @@ namespace SecurePayment
                 url = "https://test.securepay.com.au/xmlapi/payment";
             else
                 url = "https://api.securepay.com.au/xmlapi/payment";
+            if (c["url"] != "") url = c["url"];
 
             HttpWebRequest req = (HttpWebRequest)WebRequest.Create(url);
 
