@@ -89,9 +89,9 @@ namespace SecurePayment
 
             // BUILD THE OUTBOUND XML FILE
             node = doc.SelectSingleNode("SecurePayMessage/MessageInfo/messageTimestamp");
-            // hh is a 12-hour hour, so 14:05 is written as 02. fffff adds five fraction digits and
-            // zz a signed hour offset such as +10.
-            node.InnerText = System.DateTime.Now.ToString("yyyyMMddhhmmssfffffzz");
+            // As in the template: day before month, a 24-hour hour, milliseconds padded with 000 and
+            // the offset from UTC in signed minutes such as +660.
+            node.InnerText = System.DateTime.Now.ToString("yyyyddMMHHmmssfff000") + TimeZoneInfo.Local.GetUtcOffset(System.DateTime.Now).TotalMinutes.ToString("+000;-000");
 
             node = doc.SelectSingleNode("SecurePayMessage/MerchantInfo/password");
             node.InnerText = c["password"];
@@ -177,7 +177,7 @@ namespace SecurePayment
             catch (System.Exception ex)
             {
                 Console.WriteLine(ex.Message);
-                // This path writes no output file and leaves only the console message.
+                ReportError(5, "Error Getting Request Response " + ex.Message);
                 return -1;
             }
 
@@ -186,6 +186,8 @@ namespace SecurePayment
 
             String text = "";
             text = StreamReader.ReadToEnd();
+            StreamReader.Close();
+            res.Close();
 
             doc = new XmlDocument();
             int statusCode = 0;

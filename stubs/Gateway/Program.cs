@@ -44,6 +44,8 @@ namespace Gateway
                 doc.LoadXml(request);
                 for (int i = 0; i < fields.Length; i++) values[i] = doc.SelectSingleNode("SecurePayMessage/" + fields[i]).InnerText;
                 amount = long.Parse(values[4]);
+                DateTime.ParseExact(values[1].Remove(20), "yyyyddMMHHmmssfff'000'", CultureInfo.InvariantCulture);
+                int.Parse(values[1].Substring(20));
             }
             catch (Exception)
             {
