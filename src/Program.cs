@@ -91,7 +91,8 @@ namespace SecurePayment
             node = doc.SelectSingleNode("SecurePayMessage/MessageInfo/messageTimestamp");
             // As in the template: day before month, a 24-hour hour, milliseconds padded with 000 and
             // the offset from UTC in signed minutes such as +660.
-            node.InnerText = System.DateTime.Now.ToString("yyyyddMMHHmmssfff000") + TimeZoneInfo.Local.GetUtcOffset(System.DateTime.Now).TotalMinutes.ToString("+000;-000");
+            System.DateTime now = System.DateTime.Now;
+            node.InnerText = now.ToString("yyyyddMMHHmmssfff'000'") + TimeZoneInfo.Local.GetUtcOffset(now).TotalMinutes.ToString("+000;-000");
 
             node = doc.SelectSingleNode("SecurePayMessage/MerchantInfo/password");
             node.InnerText = c["password"];
