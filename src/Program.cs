@@ -91,7 +91,7 @@ namespace SecurePayment
             node = doc.SelectSingleNode("SecurePayMessage/MessageInfo/messageTimestamp");
             // As in the template: day before month, a 24-hour hour, milliseconds padded with 000 and
             // the offset from UTC in signed minutes such as +660.
-            System.DateTime now = System.DateTime.Now;
+            DateTime now = DateTime.Now;
             node.InnerText = now.ToString("yyyyddMMHHmmssfff'000'") + TimeZoneInfo.Local.GetUtcOffset(now).TotalMinutes.ToString("+000;-000");
 
             node = doc.SelectSingleNode("SecurePayMessage/MerchantInfo/password");
@@ -238,7 +238,7 @@ namespace SecurePayment
             f.WriteLine("responseText=" + doc.SelectSingleNode("SecurePayMessage/Payment/TxnList/Txn/responseText").InnerText);
             // A missing txnID is reported as 0 instead of failing the run.
             try { f.WriteLine("txnID=" + doc.SelectSingleNode("SecurePayMessage/Payment/TxnList/Txn/txnID").InnerText); }
-            catch { f.WriteLine("txnID=0"); };
+            catch { f.WriteLine("txnID=0"); }
 
             f.Close();
             return 0;
