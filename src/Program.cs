@@ -183,11 +183,11 @@ namespace SecurePayment
             }
 
             Stream Answer = res.GetResponseStream();
-            StreamReader StreamReader = new StreamReader(Answer, Encoding.GetEncoding("utf-8"));
+            StreamReader reader = new StreamReader(Answer, Encoding.GetEncoding("utf-8"));
 
             String text = "";
-            text = StreamReader.ReadToEnd();
-            StreamReader.Close();
+            text = reader.ReadToEnd();
+            reader.Close();
             res.Close();
 
             doc = new XmlDocument();
